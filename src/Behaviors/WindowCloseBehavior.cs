@@ -1,4 +1,3 @@
-using HandyControl.Themes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

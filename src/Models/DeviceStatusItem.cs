@@ -5,13 +5,6 @@ using System.Windows.Threading;
 
 namespace CyviRio.Models
 {
-    public enum DeviceStatusEnum
-    {
-        Normal,
-        Abnormal,
-        Unknown
-    }
-
     /// <summary>
     /// The match lists start empty rather than null, but their setters allow replacing them with
     /// null.

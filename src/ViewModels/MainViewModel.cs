@@ -694,11 +694,11 @@ namespace CyviRio.ViewModels
           // Reads registers 400 to 1305 in chunks of 100, which is ten requests with the last one
           // holding 6. Progress is scaled to 0–100 for the protocol bar.
           ushort[] protocolRegisters = ModbusService.Instance().ReadRegistersBatch(
-              slaveId: 1,
+              slaveAddress: 1,
               startAddress: 400,
-              count: 906,
-              batchSize: 100,
-              progress: p => Application.Current.Dispatcher.Invoke(() => ProtocolOperationProgress = p * 100));
+              totalRegisters: 906,
+              chunkSize: 100,
+              progressCallback: p => Application.Current.Dispatcher.Invoke(() => ProtocolOperationProgress = p * 100));
 
           // The buffer spans absolute register addresses 0 to 1305 so that the protocol block
           // lands at its real offset (400 + 906 = 1306). ParseProtocolFromRegisters then indexes
@@ -745,11 +745,11 @@ namespace CyviRio.ViewModels
 
           // Batch progress fills the bar to 95. The last 5 are left for the commit write below.
           ModbusService.Instance().WriteRegistersBatch(
-              slaveId: 1,
+              slaveAddress: 1,
               startAddress: 400,
               data: protocolRegisters,
-              batchSize: 100,
-              progress: p => Application.Current.Dispatcher.Invoke(() => ProtocolOperationProgress = p * 95));
+              chunkSize: 100,
+              progressCallback: p => Application.Current.Dispatcher.Invoke(() => ProtocolOperationProgress = p * 95));
 
           // The commit write comes after all protocol batches. If it is not sent, the device is
           // not told to keep the new values.
@@ -989,11 +989,11 @@ namespace CyviRio.ViewModels
         {
           // 每次读取 100 个寄存器
           ushort[] data = ModbusService.Instance().ReadRegistersBatch(
-              slaveId: 1,
+              slaveAddress: 1,
               startAddress: 0,
-              count: 400,
-              batchSize: 100,
-              progress: p => Application.Current.Dispatcher.Invoke(() => ReadProgress = p * 100));
+              totalRegisters: 400,
+              chunkSize: 100,
+              progressCallback: p => Application.Current.Dispatcher.Invoke(() => ReadProgress = p * 100));
 
           // Parsing runs on the worker thread. ReadProgress is set here without the dispatcher,
           // which relies on WPF marshalling scalar property changes to the UI.
@@ -1184,11 +1184,11 @@ namespace CyviRio.ViewModels
 
             // 2. 批量写入（每个批次100个寄存器）
             ModbusService.Instance().WriteRegistersBatch(
-                slaveId: 1,
+                slaveAddress: 1,
                 startAddress: 0,
                 data: allRegisters,
-                batchSize: 100,
-                progress: p => Application.Current.Dispatcher.Invoke(() => OperationProgress = p * 95));
+                chunkSize: 100,
+                progressCallback: p => Application.Current.Dispatcher.Invoke(() => OperationProgress = p * 95));
 
 
             // 写入flash
