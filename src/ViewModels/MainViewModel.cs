@@ -942,7 +942,17 @@ namespace CyviRio.ViewModels
 
     private void ExecuteOpenConfigFile()
     {
-      // 这个方法为空
+      var openFileDialog = new OpenFileDialog
+      {
+        Filter = "Excel文档 (*.xlsx;*.xls)|*.xlsx;*.xls",
+        Title = "打开MQTT配置文件",
+        InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
+      };
+
+      if (openFileDialog.ShowDialog() == true)
+      {
+        LoadConfigFromFile(openFileDialog.FileName);
+      }
     }
 
     private void ExecuteOpenUpdateFile()
