@@ -2345,13 +2345,15 @@ namespace CyviRio.Models
             Match match = Regex.Match(html, pattern);
             if (match.Success)
             {
-                string value = WebUtility.HtmlDecode(match.Groups[1].Value);
+                string value = match.Groups[1].Value;
                 // An input's value attribute takes priority. Otherwise the selected option's text
-                // is used, and a plain cell's text is the fallback.
+                // is used, and a plain cell's text is the fallback. Entities are decoded only
+                // after the value is cut out, so an encoded quote cannot end the attribute early.
                 Match inputMatch = Regex.Match(value, @"(?s)value=[\x27\x22](.*?)[\x27\x22]");
-                if (inputMatch.Success) value = WebUtility.HtmlDecode(inputMatch.Groups[1].Value);
+                if (inputMatch.Success) value = inputMatch.Groups[1].Value;
                 Match selectMatch = Regex.Match(value, @"(?s)<option[^>]*selected[^>]*>(.*?)</option>");
-                if (selectMatch.Success) value = WebUtility.HtmlDecode(selectMatch.Groups[1].Value);
+                if (selectMatch.Success) value = selectMatch.Groups[1].Value;
+                value = WebUtility.HtmlDecode(value);
                 // Parse errors are swallowed, so a malformed cell leaves that property at its
                 // previous value.
                 try
