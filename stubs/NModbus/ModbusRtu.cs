@@ -52,10 +52,7 @@ namespace NModbus
         public SlaveException(byte function, byte exceptionCode)
             : base($"Slave exception reply: function 0x{function:X2}, exception code {exceptionCode}")
         {
-            ExceptionCode = exceptionCode;
         }
-
-        public byte ExceptionCode { get; }
     }
 
     /// <summary>
@@ -66,9 +63,9 @@ namespace NModbus
     {
         private readonly IStreamResource _stream;
 
-        public ModbusTransport(IStreamResource stream)
+        internal ModbusTransport(IStreamResource stream)
         {
-            _stream = stream ?? throw new ArgumentNullException(nameof(stream));
+            _stream = stream;
         }
 
         public int ReadTimeout

@@ -187,7 +187,7 @@ namespace CyviRio.Tests
         {
             // An address past the device's table comes back as an exception reply (code 2).
             var reply = Assert.Throws<SlaveException>(() => _modbus.ReadHoldingRegisters(1, 65535, 2));
-            Assert.Contains("2", reply.Message);
+            Assert.Contains("exception code 2", reply.Message);
 
             // Nothing answers on the other pair: three attempts, then a TimeoutException.
             _line.Connect("c");
