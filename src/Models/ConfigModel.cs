@@ -968,9 +968,9 @@ namespace CyviRio.Models
                 {
                     new ComboItem()
                     {
-                        // Value is what the register encoding expects. 115200 appears as "11520",
-                        // the form stored in register 39.
-                        Text="9600 ",Value="9600 "
+                        // Value is the baud rate itself; PackToRegisters and GetWriteConfig_BauRateConfig
+                        // turn 115200 into 11520 for register 39.
+                        Text="9600 ",Value="9600"
                     },
                     new ComboItem()
                     {
@@ -994,7 +994,7 @@ namespace CyviRio.Models
                     },
                      new ComboItem()
                 {
-                    Text="115200",Value="11520"
+                    Text="115200",Value="115200"
                 },
                 };
             }

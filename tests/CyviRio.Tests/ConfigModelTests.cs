@@ -41,6 +41,9 @@ namespace CyviRio.Tests
             Assert.Equal("pass", target.Password);
             Assert.Equal("mqtt.example.com", target.URL);
             Assert.Equal(115200, target.BauRateConfig);
+            // 485-1波特率下拉框按 Value 的字符串找所选项：读回的 115200 与默认的 9600 都要有对应项
+            Assert.Contains(ConfigModel.BaudRateSource2, item => Equals(item.Value, target.BauRateConfig.ToString()));
+            Assert.Contains(ConfigModel.BaudRateSource2, item => Equals(item.Value, new ConfigModel().BauRateConfig.ToString()));
             Assert.Equal(-1.25, target.VoltageOffset);
         }
 
