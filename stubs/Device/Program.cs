@@ -1,5 +1,6 @@
-// Stand-in for the gateway on the serial line: starts the Modbus RTU slave on the port named by
-// the one argument and answers until the process is stopped.
+// Stand-in for the gateway on the serial line: starts the Modbus RTU slave, with its YMODEM-1K
+// firmware receive, on the port named by the one argument, and prints each line typed on standard
+// input to the port as the gateway's log. Answers until the process is stopped.
 using System;
 using System.Threading;
 using Device;
@@ -10,7 +11,11 @@ if (args.Length != 1)
     return 1;
 }
 
-new GatewayDevice(args[0]).Start();
-Console.WriteLine($"Modbus RTU slave {GatewayDevice.SlaveAddress} answering on {args[0]}; Ctrl+C stops it.");
+var device = new GatewayDevice(args[0]);
+device.Start();
+Console.WriteLine($"Modbus RTU slave {GatewayDevice.SlaveAddress} answering on {args[0]}; lines typed here go to the port; Ctrl+C stops it.");
+string line;
+while ((line = Console.ReadLine()) != null)
+    device.Print(line);
 Thread.Sleep(Timeout.Infinite);
 return 0;
