@@ -443,9 +443,9 @@ namespace CyviRio.Codes
         public void WriteDoubleToRegisters(byte slaveAddress, ushort startAddress, double value)
         {
             // Example: 3.5 is written as registers [3, 50]. Only two decimal digits are kept,
-            // truncated rather than rounded.
+            // truncated rather than rounded; the fraction is cut in decimal, so 3.05 keeps its 5.
             int integerPart = (int)value;
-            int decimalPart = (int)(Math.Abs(value % 1) * 100);
+            int decimalPart = (int)(Math.Abs((decimal)value % 1) * 100);
 
             var data = new ushort[2];
             // A negative integer part is stored in two's complement. Example: -3.5 is written as
@@ -466,7 +466,8 @@ namespace CyviRio.Codes
             int sign = value >= 0 ? 0 : 1;
             double absValue = Math.Abs(value);
             int integerPart = (int)absValue;
-            int decimalPart = (int)(absValue % 1 * 100);
+            // The hundredths are cut in decimal, so 8.29 keeps 29.
+            int decimalPart = (int)((decimal)absValue % 1 * 100);
 
             var data = new ushort[3];
             data[0] = (ushort)sign;

@@ -1210,8 +1210,8 @@ namespace CyviRio.Models
             // through SignedDoubleToRegisters.
             int intValue = (int)value;//电瓶电压=寄存器[00]+(寄存器[01]/100.0)
             // Only two decimals are kept, truncated rather than rounded. For example 12.345 gives
-            // [12, 34], which reads back as 12.34.
-            int decimalValue = (int)((value % 1) * 100); //将小数部分转换为整数2位保留
+            // [12, 34], which reads back as 12.34. The cut is made in decimal, so 1.15 keeps 15.
+            int decimalValue = (int)(((decimal)value % 1) * 100); //将小数部分转换为整数2位保留
             return new ushort[] { (ushort)intValue, (ushort)decimalValue };
         }
 
@@ -1227,7 +1227,7 @@ namespace CyviRio.Models
             int isNegative = value >= 0 ? 0 : 1;
             double absValue = Math.Abs(value);
             int intValue = (int)absValue;//电瓶电压=寄存器[00]+(寄存器[01]/100.0)
-            int decimalValue = (int)((absValue % 1) * 100); //将小数部分转换为整数2位保留
+            int decimalValue = (int)(((decimal)absValue % 1) * 100); //将小数部分转换为整数2位保留
             return new ushort[] { (ushort)isNegative, (ushort)intValue, (ushort)decimalValue };
         }
 
@@ -1854,10 +1854,10 @@ namespace CyviRio.Models
             AccessKey = ModbusService.GetStringFromRegisters(registers, 115, 10);
             SecretKey = ModbusService.GetStringFromRegisters(registers, 125, 20);
             string tempTopicPub = ModbusService.GetStringFromRegisters(registers, 145, 40);
-            // Only the part before the first '/' is kept, which drops the "/identifier/" suffix
-            // PackToRegisters adds. If the topic itself contains a '/', only its first segment
-            // survives.
-            TopicPub =  tempTopicPub.Split('/')[0];
+            // The "/identifier/" suffix that PackToRegisters adds is cut off, so a topic that
+            // itself holds '/' survives whole. Text without that suffix is kept as it is.
+            string topicPubSuffix = "/" + CurrentIdentifier.Trim() + "/";
+            TopicPub = tempTopicPub.EndsWith(topicPubSuffix) ? tempTopicPub.Substring(0, tempTopicPub.Length - topicPubSuffix.Length) : tempTopicPub;
             // Integer part plus hundredths. For example [186]=1 and [187]=5 give 1.05.
             double voltageFacor = (double)registers[186] + ((double)registers[187] / 100.0); //因数计算
             VoltageFactor = voltageFacor;
@@ -1935,8 +1935,8 @@ namespace CyviRio.Models
             CopyToRegisters(registers, 115, StringToRegisters(AccessKey, 10));
             CopyToRegisters(registers, 125, StringToRegisters(SecretKey, 20));
             // The device gets the publish topic with the identifier appended, for example TopicPub
-            // "pub" and identifier "A1" give "pub/A1/". ParseFromRegisters cuts at the first '/'
-            // so the model keeps only "pub".
+            // "pub" and identifier "A1" give "pub/A1/". ParseFromRegisters cuts that suffix off
+            // so the model keeps "pub".
             CopyToRegisters(registers, 145, StringToRegisters(TopicPub.Trim() + "/" + CurrentIdentifier.Trim() + "/", 40));
             CopyToRegisters(registers, 186, DoubleToRegisters(VoltageFactor));
             CopyToRegisters(registers, 188, SignedDoubleToRegisters(VoltageOffset));

@@ -454,9 +454,8 @@ namespace CyviRio.ViewModels
         dataRow.CreateCell(2).SetCellValue(_model.Topic);
         dataRow.CreateCell(3).SetCellValue(_model.AccessKey);
         dataRow.CreateCell(4).SetCellValue(_model.SecretKey);
-        // Only the part of TopicPub before the first '/' is saved as GroupId. For example,
-        // "g1/x/y" is saved as "g1". Loading puts GroupId back into TopicPub whole.
-        dataRow.CreateCell(5).SetCellValue(_model.TopicPub.Split('/')[0]);
+        // TopicPub is saved whole as GroupId, and loading puts GroupId back into TopicPub.
+        dataRow.CreateCell(5).SetCellValue(_model.TopicPub);
         dataRow.CreateCell(6).SetCellValue(_model.UserName);
         dataRow.CreateCell(7).SetCellValue(_model.Password);
         dataRow.CreateCell(8).SetCellValue(_model.URL);

@@ -17,14 +17,16 @@ namespace CyviRio.Tests
             {
                 CurrentIdentifier = "YM0001",
                 Topic = "topic/a",
-                TopicPub = "group1",
+                TopicPub = "/fleet/group1",
                 AccessKey = "ak",
                 SecretKey = "sk",
                 UserName = "user",
                 Password = "pass",
                 URL = "mqtt.example.com",
                 BauRateConfig = 115200,
+                VoltageFactor = 1.15,
                 VoltageOffset = -1.25,
+                FuelOffset = 12.35,
             };
 
             ushort[] registers = source.PackToRegisters();
@@ -34,7 +36,7 @@ namespace CyviRio.Tests
             Assert.Equal(11520, registers[39]);
             Assert.Equal("YM0001", target.CurrentIdentifier);
             Assert.Equal("topic/a", target.Topic);
-            Assert.Equal("group1", target.TopicPub);
+            Assert.Equal("/fleet/group1", target.TopicPub);
             Assert.Equal("ak", target.AccessKey);
             Assert.Equal("sk", target.SecretKey);
             Assert.Equal("user", target.UserName);
@@ -44,7 +46,9 @@ namespace CyviRio.Tests
             // 485-1波特率下拉框按 Value 的字符串找所选项：读回的 115200 与默认的 9600 都要有对应项
             Assert.Contains(ConfigModel.BaudRateSource2, item => Equals(item.Value, target.BauRateConfig.ToString()));
             Assert.Contains(ConfigModel.BaudRateSource2, item => Equals(item.Value, new ConfigModel().BauRateConfig.ToString()));
+            Assert.Equal(new ushort[] { 1, 15 }, registers.Skip(186).Take(2));
             Assert.Equal(-1.25, target.VoltageOffset);
+            Assert.Equal(new ushort[] { 0, 12, 35 }, registers.Skip(194).Take(3));
         }
 
         #region 寄存器块

@@ -152,12 +152,16 @@ namespace CyviRio.Tests
             _modbus.WriteStringToRegisters(1, 610, "云猫AB", 4);
             _modbus.WriteDoubleToRegisters(1, 620, -3.5);
             _modbus.WriteSignedDoubleToRegisters(1, 630, -3.5);
+            _modbus.WriteDoubleToRegisters(1, 640, 3.05);
+            _modbus.WriteSignedDoubleToRegisters(1, 650, 8.29);
 
             Assert.Equal(new ushort[] { 0x1234 }, _modbus.ReadInputRegisters(1, 500, 1));
             Assert.Equal(0xFFFF, _line.Device.HoldingRegisters[600]);
             Assert.Equal("云猫AB", ModbusService.GetStringFromRegisters(_modbus.ReadHoldingRegisters(1, 610, 4), 0, 4));
             Assert.Equal(new ushort[] { 0xFFFD, 50 }, _modbus.ReadHoldingRegisters(1, 620, 2));
             Assert.Equal(new ushort[] { 1, 3, 50 }, _modbus.ReadHoldingRegisters(1, 630, 3));
+            Assert.Equal(new ushort[] { 3, 5 }, _modbus.ReadHoldingRegisters(1, 640, 2));
+            Assert.Equal(new ushort[] { 0, 8, 29 }, _modbus.ReadHoldingRegisters(1, 650, 3));
         }
 
         [Fact]
