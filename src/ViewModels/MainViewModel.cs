@@ -1052,7 +1052,8 @@ namespace CyviRio.ViewModels
           break;
 
         case 1:
-          SendDebugCommand("reboot");
+          // On the upgrade tab the command goes out on the upgrade port, the one that is open.
+          _firmwareSerialPort.Write("reboot\r\n");
           break;
 
         case 2:
