@@ -124,7 +124,14 @@ namespace CyviRio.Tools
 
                     SendDataBlock(block, buf);
 
-                    if (!WaitChar(ACK, 5000))
+                    // A NAK asks for the same block again, which is resent up to 10 times.
+                    int reply = WaitAckOrNak(5000);
+                    for (int resend = 0; reply == NAK && resend < 10; resend++)
+                    {
+                        SendDataBlock(block, buf);
+                        reply = WaitAckOrNak(5000);
+                    }
+                    if (reply != ACK)
                     {
                         Console.WriteLine($"块 {block} 发送失败");
                         Application.Current.Dispatcher.Invoke(new Action(() => {
@@ -154,12 +161,21 @@ namespace CyviRio.Tools
                 WaitChar(NAK, 2000);
 
                 SendByte(EOT);
-                WaitChar(ACK, 2000);
+                bool finished = WaitChar(ACK, 2000);
 
                 SendFinalBlock();   // 最后一帧空数据
 
-                WaitChar(ACK, 2000);
+                // Success is reported only when the device acknowledged both the end of the file
+                // and the empty block that ends the batch.
+                finished &= WaitChar(ACK, 2000);
                 Thread.Sleep(500);
+                if (!finished)
+                {
+                    Application.Current.Dispatcher.Invoke(new Action(() => {
+                        _messageList.Add("Upgrade failed, please try again!");
+                    }));
+                    return false;
+                }
 
                 Application.Current.Dispatcher.Invoke(new Action(() => {
                     _messageList.Add("Transfer succeeded! Device upgrading automatically...");
@@ -264,6 +280,26 @@ namespace CyviRio.Tools
                 Thread.Sleep(5);
             }
             return false;
+        }
+
+        /// <summary>
+        /// Reads until ACK or NAK arrives and returns it, or -1 on timeout. Other bytes are
+        /// discarded.
+        /// </summary>
+        private int WaitAckOrNak(int timeoutMs)
+        {
+            DateTime start = DateTime.Now;
+            while ((DateTime.Now - start).TotalMilliseconds < timeoutMs)
+            {
+                if (_serial.BytesToRead > 0)
+                {
+                    int b = _serial.ReadByte();
+                    if (b == ACK || b == NAK)
+                        return b;
+                }
+                Thread.Sleep(5);
+            }
+            return -1;
         }
 
         /// <summary>
