@@ -62,10 +62,13 @@ namespace CyviRio.Behaviors
                         _rcnormal = new Rect(TargetWindow.Left, TargetWindow.Top, TargetWindow.Width, TargetWindow.Height);
                         var screens = System.Windows.Forms.Screen.AllScreens;
                         var screen = GetWindowLeftTopScreen(TargetWindow);
-                        TargetWindow.Left = screen.WorkingArea.X;
-                        TargetWindow.Top = screen.WorkingArea.Y;
-                        TargetWindow.Width = screen.WorkingArea.Width;
-                        TargetWindow.Height = screen.WorkingArea.Height;
+                        // The working area is in physical pixels; dividing by the DPI scale gives
+                        // the device-independent units that Left, Top, Width and Height take.
+                        Point scale = ConvertDipToPixel(TargetWindow, new Point(1, 1));
+                        TargetWindow.Left = screen.WorkingArea.X / scale.X;
+                        TargetWindow.Top = screen.WorkingArea.Y / scale.Y;
+                        TargetWindow.Width = screen.WorkingArea.Width / scale.X;
+                        TargetWindow.Height = screen.WorkingArea.Height / scale.Y;
                     }
                 }
                 else if (TargetWindow.WindowState == WindowState.Maximized) // 正常(还原)
@@ -91,12 +94,12 @@ namespace CyviRio.Behaviors
             // 转换为物理像素坐标
             Point windowPosPixels = ConvertDipToPixel(window, windowPosDIPs);
 
-            // Tests the point Width to the right of the converted left edge, at the converted top.
-            // If no screen contains it, the primary screen is used.
+            // Tests the converted top-left corner. If no screen contains it, the primary screen is
+            // used.
             var screens = System.Windows.Forms.Screen.AllScreens;
             foreach (var screen in screens)
             {
-                if (screen.Bounds.Contains((int)(windowPosPixels.X + window.Width), (int)(windowPosPixels.Y)))
+                if (screen.Bounds.Contains((int)(windowPosPixels.X), (int)(windowPosPixels.Y)))
                 {
                     return screen;
                 }
