@@ -14,8 +14,8 @@ namespace CyviRio.Behaviors
     {
         private ScrollViewer _parentScrollViewer;
         /// <summary>
-        /// -1 means no saved position. While paused, the first text change captures the offset and
-        /// later changes reuse it.
+        /// -1 means no saved position. While paused, each text change captures the current offset
+        /// and scrolls back to it.
         /// </summary>
         private double _savedVerticalOffset = -1;
 
@@ -74,11 +74,8 @@ namespace CyviRio.Behaviors
             }
             else
             {
-                // 保存当前滚动位置（首次进入暂停状态时捕获）
-                if (_savedVerticalOffset < 0)
-                {
-                    _savedVerticalOffset = scrollViewer.VerticalOffset;
-                }
+                // 保存当前滚动位置（每次变化时捕获，保留用户手动滚动后的位置）
+                _savedVerticalOffset = scrollViewer.VerticalOffset;
                 scrollViewer.ScrollToVerticalOffset(_savedVerticalOffset);
             }
         }

@@ -186,9 +186,9 @@ namespace CyviRio.Common
             // OnLoad reads the file completely in EndInit, so the file is not held open after this
             // method returns.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            // The path must be absolute here; an existing relative path passes the check above but
-            // makes the Uri constructor throw UriFormatException.
-            bitmap.UriSource = new Uri(path, UriKind.Absolute);
+            // A relative path is resolved against the working directory, as File.Exists above
+            // resolves it, because the Uri must be absolute.
+            bitmap.UriSource = new Uri(Path.GetFullPath(path), UriKind.Absolute);
             bitmap.EndInit();
             bitmap.Freeze();
             return bitmap;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -76,8 +77,9 @@ namespace CyviRio.Controls
         {
             // Text that does not parse, such as "" or "-", is left as it is. Math.Round rounds
             // halves to even, so "2.5" becomes "2" when Precision is 0. With Precision 2 and
-            // MaxValue 10, "12.345" becomes "10.00".
-            if (double.TryParse(Text, out double value))
+            // MaxValue 10, "12.345" becomes "10.00". The dot that the input filter allows is read
+            // and written as the decimal mark whatever the culture.
+            if (double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
             {
                 if (Precision == 0)
                     value = System.Math.Round(value);
@@ -88,7 +90,7 @@ namespace CyviRio.Controls
                 if (value < MinValue)
                     value = MinValue;
 
-                Text = value.ToString(Precision == 0 ? "F0" : $"F{Precision}");
+                Text = value.ToString(Precision == 0 ? "F0" : $"F{Precision}", CultureInfo.InvariantCulture);
             }
         }
     }
