@@ -23,7 +23,7 @@ namespace CyviRio.Common
         {
             // The values under this key are the port names of serial devices present right now; if
             // the key is missing the list is empty.
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Hardware\DeviceMap\SerialComm");
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Hardware\DeviceMap\SerialComm");
             List<string> comPorts = new List<string>();
             if (key != null)
             {

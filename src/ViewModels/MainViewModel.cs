@@ -384,7 +384,7 @@ namespace CyviRio.ViewModels
         string fileExt = Path.GetExtension(filePath);
         // Only ".xls" (exact case) uses the legacy format. Every other extension is opened as
         // .xlsx.
-        var fs = File.OpenRead(filePath);
+        using var fs = File.OpenRead(filePath);
         if (fileExt.Equals(".xls"))
         {
           workbook = new HSSFWorkbook(fs);
@@ -427,7 +427,7 @@ namespace CyviRio.ViewModels
       }
     }
 
-    public void SaveConfigToFile(string filePath)
+    public bool SaveConfigToFile(string filePath)
     {
       try
       {
@@ -466,10 +466,12 @@ namespace CyviRio.ViewModels
         {
           workbook.Write(file);
         }
+        return true;
       }
       catch (Exception ex)
       {
         System.Windows.MessageBox.Show(ex.Message);
+        return false;
       }
     }
 
@@ -1076,9 +1078,8 @@ namespace CyviRio.ViewModels
         InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)
       };
 
-      if (saveFileDialog.ShowDialog() == true)
+      if (saveFileDialog.ShowDialog() == true && SaveConfigToFile(saveFileDialog.FileName))
       {
-        SaveConfigToFile(saveFileDialog.FileName);
         HandyControl.Controls.MessageBox.Success($"文件已保存到：{saveFileDialog.FileName}", "保存成功");
       }
     }
@@ -1627,7 +1628,10 @@ namespace CyviRio.ViewModels
 
         byte[] buffer = new byte[bytesToRead];
         _debugSerialPort.Read(buffer, 0, bytesToRead);
-        string text = Encoding.UTF8.GetString(buffer);
+        // The decoder keeps the first bytes of a character that is split across two reads.
+        char[] chars = new char[_debugDecoder.GetCharCount(buffer, 0, bytesToRead)];
+        _debugDecoder.GetChars(buffer, 0, bytesToRead, chars, 0);
+        string text = new string(chars);
 
         // 先去掉 ANSI 转义码
         text = Regex.Replace(text, @"\x1b\[[0-9;]*[a-zA-Z]", "");
@@ -1891,6 +1895,7 @@ namespace CyviRio.ViewModels
       }
     }
     private SerialPort _debugSerialPort;
+    private readonly Decoder _debugDecoder = Encoding.UTF8.GetDecoder();
     private void ExecuteDebugCloseDataLog()
     {
       SendDebugCommand("log_swich");    // 发送控制命令

@@ -189,7 +189,7 @@ namespace CyviRio.Views
 
         public void limitIPStyle(object sender, TextCompositionEventArgs e)
         {
-            Regex reg = new Regex(@"[^0-9]+[.]");
+            Regex reg = new Regex(@"[^0-9.]+");
             e.Handled = reg.IsMatch(e.Text);
         }
     }
