@@ -60,7 +60,6 @@ namespace CyviRio.Behaviors
                         // Enlarges by filling the working area of the chosen screen instead of
                         // setting WindowState, so the taskbar stays visible.
                         _rcnormal = new Rect(TargetWindow.Left, TargetWindow.Top, TargetWindow.Width, TargetWindow.Height);
-                        var screens = System.Windows.Forms.Screen.AllScreens;
                         var screen = GetWindowLeftTopScreen(TargetWindow);
                         // The working area is in physical pixels; dividing by the DPI scale gives
                         // the device-independent units that Left, Top, Width and Height take.

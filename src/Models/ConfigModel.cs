@@ -123,9 +123,9 @@ namespace CyviRio.Models
             foreach (var item in FuncItems)
             {
                 if (item.BitFlag == GatewayFunc.Gateway)
-                    item.IsCheck = ((finalMask & item.BitFlag) == 0) ? true : false;
+                    item.IsCheck = (finalMask & item.BitFlag) == 0;
                 else
-                    item.IsCheck = ((finalMask & item.BitFlag) != 0) ? true : false;
+                    item.IsCheck = (finalMask & item.BitFlag) != 0;
             }
          
         }
@@ -1141,8 +1141,7 @@ namespace CyviRio.Models
         public static string GetHexFromChs(string s)
         {
             // ASCII encoding replaces any non-ASCII character with '?'.
-            var c = Encoding.ASCII;   //用 ASCII 编码
-            var bts = c.GetBytes(s);
+            var bts = Encoding.ASCII.GetBytes(s);   //用 ASCII 编码
             string str = "";
             for (int i = 0; i < bts.Length; i++)
             {
@@ -1292,8 +1291,8 @@ namespace CyviRio.Models
             }
             // CR LF terminates the command, because older devices expect a line end that the
             // incoming text lacks.
-            byteArray.Add((byte)13);//软件传送过来的不知道为什么没有回车换行，老设备需要这个回车换行
-            byteArray.Add((byte)10);
+            byteArray.Add(13);//软件传送过来的不知道为什么没有回车换行，老设备需要这个回车换行
+            byteArray.Add(10);
 
             return byteArray.ToArray();
         }
@@ -1859,17 +1858,16 @@ namespace CyviRio.Models
             string topicPubSuffix = "/" + CurrentIdentifier.Trim() + "/";
             TopicPub = tempTopicPub.EndsWith(topicPubSuffix) ? tempTopicPub.Substring(0, tempTopicPub.Length - topicPubSuffix.Length) : tempTopicPub;
             // Integer part plus hundredths. For example [186]=1 and [187]=5 give 1.05.
-            double voltageFacor = (double)registers[186] + ((double)registers[187] / 100.0); //因数计算
-            VoltageFactor = voltageFacor;
+            VoltageFactor = registers[186] + registers[187] / 100.0; //因数计算
             int isVoltageOffsetNegative = registers[188];
-            double voltageoffset = (double)registers[189] + ((double)registers[190] / 100.0); //存储计算
+            double voltageoffset = registers[189] + registers[190] / 100.0; //存储计算
             // Register 188 is a sign flag: 0 means positive, and anything else negates the value.
             VoltageOffset = isVoltageOffsetNegative == 0 ? voltageoffset : (voltageoffset * (-1));
 
             SensorConfig = registers[192];
 
             int isFuelOffsetNegative = registers[194];
-            double fuealoffset = (double)registers[195] + ((double)registers[196] / 100.0); //存储计算
+            double fuealoffset = registers[195] + registers[196] / 100.0; //存储计算
             FuelOffset = isFuelOffsetNegative == 0 ? fuealoffset : (fuealoffset * (-1));
             UserName = ModbusService.GetStringFromRegisters(registers, 197, 40);
             Password = ModbusService.GetStringFromRegisters(registers, 237, 15);
@@ -1906,7 +1904,7 @@ namespace CyviRio.Models
             // device reads that as 115200.
             if (BauRateConfig == 115200)
             {
-                registers[39] = (ushort)11520;
+                registers[39] = 11520;
             }
             else
             {

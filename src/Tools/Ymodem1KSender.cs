@@ -26,7 +26,7 @@ namespace CyviRio.Tools
 
         private ObservableCollection<string> _messageList;
 
-        public Ymodem1KSender(SerialPort serial, System.Collections.ObjectModel.ObservableCollection<string> messageList)
+        public Ymodem1KSender(SerialPort serial, ObservableCollection<string> messageList)
         {
             _serial = serial;
             _messageList = messageList;

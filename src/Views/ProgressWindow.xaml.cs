@@ -99,7 +99,6 @@ namespace CyviRio.Views
 
         private void ORCodeButton_Click(object sender, RoutedEventArgs e)
         {
-            PrintDialog printDialog = new PrintDialog();
             // The folder name comes from the date at click time, so a batch generated on an
             // earlier day is not found.
             var srcDirectory = Environment.CurrentDirectory + string.Format(@"\QRCodes\{0}\", DateTime.Now.ToString("yyyy_MM_dd"));
@@ -122,7 +121,6 @@ namespace CyviRio.Views
         {
             PrintDocument doc = new PrintDocument();
             doc.PrintPage += new PrintPageEventHandler(PrintDocument_PrintPage);
-            PrintDialog printDialog = new PrintDialog();
             doc.Print();
         }
 

@@ -156,7 +156,7 @@ namespace CyviRio.Views
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
 
         }
@@ -169,8 +169,7 @@ namespace CyviRio.Views
         {
             try
             {
-                var retData = ModbusService.Instance().ReadHoldingRegisters(1, (ushort)(config.Address), (ushort)config.Count);
-                return retData;
+                return ModbusService.Instance().ReadHoldingRegisters(1, config.Address, (ushort)config.Count);
             }
             catch (Exception)
             {
