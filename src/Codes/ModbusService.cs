@@ -144,7 +144,7 @@ namespace CyviRio.Codes
         /// 读取保持寄存器（功能码 0x03）- 最常用的读取方式
         /// 用于读取设备的配置参数、工作寄存器等可读写数据
         /// </summary>
-        /// <param name="slaveAddress">从机地址(1-{247})</param>
+        /// <param name="slaveAddress">从机地址(1-247)</param>
         /// <param name="startAddress">起始寄存器地址</param>
         /// <param name="numberOfPoints">读取数量</param>
         /// <returns>读取到的寄存器数组</returns>

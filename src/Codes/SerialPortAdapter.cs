@@ -13,10 +13,7 @@ namespace CyviRio.Codes
             _serialPort = serialPort ?? throw new ArgumentNullException(nameof(serialPort));
         }
 
-        /// <summary>
-        /// Same value as SerialPort.InfiniteTimeout.
-        /// </summary>
-        public int InfiniteTimeout => -1; // 无限超时
+        public int InfiniteTimeout => SerialPort.InfiniteTimeout; // 无限超时
 
         public int ReadTimeout
         {

@@ -70,9 +70,9 @@ namespace CyviRio.Common
 /// <param name="e"></param>
         private void OnDeviceChanged(object sender, EventArrivedEventArgs e)
         {
-            List<string> _newPorts = GetRegistryComList();
+            List<string> newPorts = GetRegistryComList();
             // 检测新增串口
-            foreach (var port in _newPorts)
+            foreach (var port in newPorts)
             {
                 if (!CurrentPorts.Contains(port))
                 {
@@ -83,7 +83,7 @@ namespace CyviRio.Common
             // 检测移除串口
             foreach (var port in CurrentPorts)
             {
-                if (!_newPorts.Contains(port))
+                if (!newPorts.Contains(port))
                 {
                     SerialPortRemoved?.Invoke(port);
                 }
@@ -91,7 +91,7 @@ namespace CyviRio.Common
 
             // Replaced only after both loops, so removals are found against the previous snapshot
             // and repeated events raise nothing twice.
-            CurrentPorts = _newPorts;
+            CurrentPorts = newPorts;
         }
 
     }

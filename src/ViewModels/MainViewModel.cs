@@ -809,8 +809,8 @@ namespace CyviRio.ViewModels
       _model.VoltageFactor = FactorVol;
       _model.VoltageOffset = OffsetVol;
 
-      int label = 0;
-      int num = 0;
+      int calculated = 0;
+      int failedReads = 0;
       try
       {
         List<CommunicateConfig> readList = new List<CommunicateConfig>();
@@ -820,26 +820,25 @@ namespace CyviRio.ViewModels
           {
             if (item.ID == 30)
             {
-              while (label == 0 && num <= 3)
+              while (calculated == 0 && failedReads <= 3)
               {
                 var data = ReadData(item);
                 Thread.Sleep(200);
                 if (data != null && data.Length >= item.Count)
                 {
-                  int ta = data[0];
-                  if (ta <= 400)
+                  int adValue = data[0];
+                  if (adValue <= 400)
                   {
-                    // With ta = 400, the result is 300 × 400 / 3695 ≈ 32.47. Readings above 400
-                    // count as a failed attempt.
-                    double b = Math.Round((300 * ta * 1.0) / (4095 - ta), 2);
-                    _model.FuelOffset = b;
+                    // With adValue = 400, the result is 300 × 400 / 3695 ≈ 32.47. Readings above
+                    // 400 count as a failed attempt.
+                    _model.FuelOffset = Math.Round((300 * adValue * 1.0) / (4095 - adValue), 2);
                     MessageBox.Show("计算完成！");
-                    label = 1;
+                    calculated = 1;
                     return;
                   }
                   else
                   {
-                    num++;
+                    failedReads++;
                   }
                 }
               }
@@ -847,7 +846,7 @@ namespace CyviRio.ViewModels
           }
         }
 
-        if (label == 0)
+        if (calculated == 0)
         {
           MessageBox.Show("计算失败！");
         }

@@ -61,7 +61,7 @@ namespace CyviRio.Views
         private void VolSampling1Button_Click(object sender, RoutedEventArgs e)
         {
             ushort[] vRet = null;
-            int result1 = 0, bConnect=0,cnt=0;
+            int result1 = 0, sampled=0,cnt=0;
             // Inputs below 12 are rejected before the bus is touched.
             if (model.VolInput_1st < 12)
             {
@@ -76,7 +76,7 @@ namespace CyviRio.Views
                         // Tries at most four reads (cnt 0 to 3), sleeping 200 ms after each. A
                         // read counts only if its first register is above 400; a lower value or a
                         // failed read uses up one attempt.
-                        while((bConnect ==0)&&(cnt<=3))
+                        while((sampled ==0)&&(cnt<=3))
                         {
                         vRet = ReadData(configs[0]);
                         Thread.Sleep(200);
@@ -85,7 +85,7 @@ namespace CyviRio.Views
                             result1 = vRet[0];
                             if(result1 > 400)
                                 {
-                                    bConnect = 1;
+                                    sampled = 1;
                                     model.VolResult_1st = result1;
                                 }
                             else
@@ -101,7 +101,7 @@ namespace CyviRio.Views
                   }
                 }
                  // An empty config list skips every read and also reports failure.
-                 if (bConnect==0)  MessageBox.Show("电瓶电压采样失败!注意：输入电压不能低于12v！");
+                 if (sampled==0)  MessageBox.Show("电瓶电压采样失败!注意：输入电压不能低于12v！");
                 else  MessageBox.Show("电瓶电压采样完成!");
             }
             catch (Exception)
@@ -114,7 +114,7 @@ namespace CyviRio.Views
         private void Sampling2Button_Click(object sender, RoutedEventArgs e)
         {
             ushort[] vRet = null;
-            int result2 = 0, bConnect = 0,cnt=0;
+            int result2 = 0, sampled = 0,cnt=0;
             if (model.VolInput_2nd < 12)
             {
                 MessageBox.Show("输入电压不能低于12v!!!");
@@ -125,7 +125,7 @@ namespace CyviRio.Views
                     var configs = model.GetCuverDataConfig();
                     if (configs.Count > 0)
                     {
-                        while((bConnect ==0)&&(cnt<=3))
+                        while((sampled ==0)&&(cnt<=3))
                         {
                         // Port 2 reads the same configs[0] register as port 1; only the field that
                         // stores the result differs.
@@ -136,7 +136,7 @@ namespace CyviRio.Views
                             result2 = vRet[0];
                             if(result2 > 400)
                                 {
-                                    bConnect = 1;
+                                    sampled = 1;
                                     model.VolResult_2nd = result2;
                                 }
                             else
@@ -151,7 +151,7 @@ namespace CyviRio.Views
                         }
                   }
                 }
-                 if (bConnect==0)  MessageBox.Show("电瓶电压采样失败!注意：输入电压不能低于12v！");
+                 if (sampled==0)  MessageBox.Show("电瓶电压采样失败!注意：输入电压不能低于12v！");
                 else  MessageBox.Show("电瓶电压采样完成!");
             }
             catch (Exception ex)
